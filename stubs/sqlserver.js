@@ -22,7 +22,7 @@ const bytes = b => Buffer.concat([Buffer.from([b.length]), b]);
 const token = (tipo, ...partes) => { const c = Buffer.concat(partes); return Buffer.concat([Buffer.from([tipo]), u16(c.length), c]); };
 const envchange = (tipo, nuevo, viejo) => token(0xE3, Buffer.from([tipo]), bytes(nuevo), bytes(viejo));
 const done = (tipo, estado, cuenta = 0) => { const b = Buffer.alloc(13); b[0] = tipo; b.writeUInt16LE(estado, 1); b.writeBigUInt64LE(BigInt(cuenta), 5); return b; };
-const fin = Buffer.concat([Buffer.from([0x79]), u32(0), done(0xFE, 0)]);
+const finProcedimiento = Buffer.concat([Buffer.from([0x79]), u32(0), done(0xFE, 0)]);
 const nombreObjeto = s => s.replace(/[\[\]]/g, '').replace(/^(DatosComunes\.)?(dbo\.)?/i, '').toLowerCase();
 const igual = (a, b) => a != null && b != null && a.toLowerCase() === b.toLowerCase();
 
@@ -151,9 +151,9 @@ function atender(tipo, datos, estado) {
 		const parametros = [];
 		while (!r.fin()) parametros.push(leerParametro(r));
 		if (nombre === 10) // sp_executesql: statement, declarations, then the named values
-			return [...ejecutarSql(parametros[0].valor, parametros.slice(2), estado, 0xFF), fin];
+			return [...ejecutarSql(parametros[0].valor, parametros.slice(2), estado, 0xFF), finProcedimiento];
 		ejecutarProcedimiento(String(nombre), parametros, estado);
-		return [fin];
+		return [finProcedimiento];
 	}
 	throw error(102, `The SQL Server stand-in does not understand TDS message type ${tipo}.`);
 }
