@@ -60,7 +60,7 @@ function permitir(estado, objeto) {
 
 function ejecutarProcedimiento(nombre, parametros, estado) {
 	const objeto = nombreObjeto(nombre);
-	if (!['setusuariosoauth', 'cleartokensoauth'].includes(objeto)) throw error(2812, `Could not find stored procedure '${nombre}'.`);
+	if (PERMISOS[objeto] !== 'EXECUTE') throw error(2812, `Could not find stored procedure '${nombre}'.`);
 	permitir(estado, objeto);
 	if (objeto === 'cleartokensoauth') { filas = []; return; }
 	const valores = COLUMNAS.map(([, p]) => {
