@@ -78,6 +78,9 @@ namespace Util
 				// consent result is taken from its token and copied into config.
 				credencial = await GoogleWebAuthorizationBroker.AuthorizeAsync(secretos, scopes, "user", 
 					System.Threading.CancellationToken.None);
+				// The broker hands back its stored token as it is, even when expired.
+				if (credencial.Token.IsStale)
+					await credencial.RefreshTokenAsync(System.Threading.CancellationToken.None);
 
 				config.AccessToken = credencial.Token.AccessToken;
 				config.RefreshToken = credencial.Token.RefreshToken;

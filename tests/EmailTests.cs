@@ -36,7 +36,7 @@ namespace Util.Tests
 		}
 
 		[Fact]
-		public async Task ValidarConexionOAuth_SinTokenPasaPorConsentimientoYLuegoRefresca()
+		public async Task ValidarConexionOAuth_SinTokenPasaPorConsentimientoYLuegoRefrescaAunDesdeElAlmacen()
 		{
 			Configuracion.CrearEmail().ClearTokens();
 			var almacen = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "google-filedatastore");
@@ -49,6 +49,18 @@ namespace Util.Tests
 			var segundo = await Configuracion.CrearEmail().ValidarConexionOAuth();
 			Assert.NotEqual(primero, segundo);
 			Assert.Equal(segundo, TokenGuardado());
+
+			// Without a stored row, the broker's own store is used; its token has expired by now.
+			var archivo = Path.Combine(almacen, "Google.Apis.Auth", "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user");
+			var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(archivo));
+			foreach (var campo in new[] { "Issued", "IssuedUtc" })
+				json[campo] = DateTime.UtcNow.AddHours(-2);
+			File.WriteAllText(archivo, json.ToJsonString());
+			Configuracion.CrearEmail().ClearTokens();
+
+			var tercero = await Configuracion.CrearEmail().ValidarConexionOAuth();
+			Assert.NotEqual(segundo, tercero);
+			Assert.Equal(tercero, TokenGuardado());
 		}
 
 		[Fact]
