@@ -207,7 +207,7 @@ namespace Util
 				{
 
 					//buscar los mensaje embebidos
-					foreach (MimePart part in mimeMsg.BodyParts)
+					foreach (MimePart part in mimeMsg.BodyParts.OfType<MimePart>())
 					{
 						// Body parts of an application type without an attachment disposition
 						// (inline ones) are collected too, since Attachments does not include
@@ -438,7 +438,7 @@ namespace Util
 			var adjuntos = new MimeKit.AttachmentCollection();
 			foreach (var a in email.Adjuntos)
 				adjuntos.Add(a.NombreArchivo, a.Adjunto);
-			foreach (MimeKit.MimePart att in adjuntos)
+			foreach (MimeKit.MimeEntity att in adjuntos)
 				multiparte.Add(att);
 			msj.Body = multiparte;
 			return msj;

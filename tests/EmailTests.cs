@@ -64,12 +64,13 @@ namespace Util.Tests
 		}
 
 		[Fact]
-		public async Task EnviarEmail_LlegaConAsuntoResponderAHtmlYAdjunto()
+		public async Task EnviarEmail_LlegaConAsuntoResponderAHtmlYAdjuntos()
 		{
 			var email = Configuracion.CrearEmail();
 			var mensaje = Mensaje($"Envio {Guid.NewGuid():N}", "", "<p>Hola</p>");
 			mensaje.ResponderA.Add(new MailAddress("respuestas@correo.local"));
 			mensaje.Adjuntos.Add(new EmailAdjunto { NombreArchivo = "datos.bin", Adjunto = new byte[] { 0, 1, 2, 255 } });
+			mensaje.Adjuntos.Add(new EmailAdjunto { NombreArchivo = "reenviado.eml", Adjunto = System.Text.Encoding.ASCII.GetBytes("Subject: Reenviado\r\n\r\nHola\r\n") });
 			await email.EnviarEmail(mensaje);
 
 			using var imap = new ImapClient();
@@ -81,7 +82,10 @@ namespace Util.Tests
 			Assert.Equal(mensaje.Asunto, llegado.Subject);
 			Assert.Equal("respuestas@correo.local", llegado.ReplyTo.Mailboxes.Single().Address);
 			Assert.Equal("<p>Hola</p>", llegado.HtmlBody);
-			var adjunto = (MimeKit.MimePart)llegado.Attachments.Single();
+			var adjuntos = llegado.Attachments.ToList();
+			Assert.Equal(2, adjuntos.Count);
+			Assert.Equal("Reenviado", ((MimeKit.MessagePart)adjuntos[1]).Message.Subject);
+			var adjunto = (MimeKit.MimePart)adjuntos[0];
 			using var bytes = new MemoryStream();
 			adjunto.Content.DecodeTo(bytes);
 			Assert.Equal(new byte[] { 0, 1, 2, 255 }, bytes.ToArray());
