@@ -106,7 +106,7 @@ namespace Util
 		/// </summary>
 		private bool TestToken(UserCredential credencial)
 		{
-			var returnThis = false;
+			var valido = false;
 			try
 			{
 				// A stale token is refreshed first and persisted; a failed refresh leaves the old
@@ -129,11 +129,11 @@ namespace Util
 				// Uses config.AccessToken, so the refreshed value is the one tested.
 				var oauth2 = new SaslMechanismOAuth2(config.UsuarioMail, config.AccessToken);
 				client.Authenticate(oauth2);
-				returnThis = true;
+				valido = true;
 			}
 			catch { }
 
-			return returnThis;
+			return valido;
 		}	
 
 		/// <summary>
