@@ -53,7 +53,7 @@ namespace Util
 			{
 				ClientSecrets = secretos,
 				Scopes = scopes,
-				DataStore = new FileDataStore($"Google.Apis.Auth", false)
+				DataStore = new FileDataStore("Google.Apis.Auth", false)
 			});
 
 			// Overwrites the token fields in config with the stored row, if one exists for
